@@ -162,7 +162,7 @@ namespace CoopBot
             CombatMove(room, foes, apos, ppos, distToPlayer);
         }
 
-        private static List<AIActor> Foes(RoomHandler room)
+        internal static List<AIActor> Foes(RoomHandler room)
         {
             List<AIActor> foes = new List<AIActor>();
             if (room == null) return foes;
@@ -274,7 +274,7 @@ namespace CoopBot
         }
 
         // Dodge sideways to a bullet whose path passes close to us.
-        private static bool BulletWillHit(Vector2 apos, out Vector2 dir)
+        internal static bool BulletWillHit(Vector2 apos, out Vector2 dir)
         {
             dir = Vector2.zero;
             var all = StaticReferenceManager.AllProjectiles;
@@ -352,7 +352,7 @@ namespace CoopBot
         }
 
         // A walkable cell: in bounds, not a top wall, and grid-connected floor.
-        private static bool OpenFloor(DungeonData data, int x, int y)
+        internal static bool OpenFloor(DungeonData data, int x, int y)
         {
             if (!data.CheckInBoundsAndValid(x, y) || data.isTopWall(x, y)) return false;
             CellData cell = data[x, y];
