@@ -102,6 +102,7 @@ namespace CoopBot
             a.SetOverrideOutlineColor(BulletColor);
             Actor = a;
             m_lastSummonAt = Time.time;
+            m_nextRespawn = Time.time + 3f;
             // -1 means no reading yet, so the first tick after a summon can't count as a hit.
             m_lastHp = -1f; m_hasCover = false;
             CoopBotPlugin.Say("Ally online: " + a.GetActorName() + ". Shift+H dismisses it.");

@@ -79,17 +79,20 @@ namespace CoopBot.Tests
         }
 
         [Fact]
-        public void FallenAllyReturnsOnlyToAClearRoomAndNotAfterAModeChange()
+        public void FallenAllyReturnsToAClearRoomThreeSecondsAfterTheLastSummonUnlessTheModeChanged()
         {
             Run(SummonGrunt);
             AllyPartner.Actor.healthHaver.ApplyDamage(100f, Vector2.zero, "Test", CoreDamageTypes.None);
             string printed = Run("wait:40");
             Assert.Contains("Ally fell.", printed);
             Assert.DoesNotContain("Ally online", printed);
-            Assert.Contains("Ally online: Grunt.", Run("kill", "wait:1"));
-            AllyPartner.Actor.healthHaver.ApplyDamage(100f, Vector2.zero, "Test", CoreDamageTypes.None);
             CoopBotPlugin.PartnerMode.Value = PartnerKind.Player;
-            Assert.DoesNotContain("Ally online", Run("wait:40"));
+            Assert.DoesNotContain("Ally online", Run("kill", "wait:40"));
+            CoopBotPlugin.PartnerMode.Value = PartnerKind.Enemy;
+            AllyPartner.Summon("grunt01");
+            AllyPartner.Actor.healthHaver.ApplyDamage(100f, Vector2.zero, "Test", CoreDamageTypes.None);
+            Assert.DoesNotContain("Ally online", Run("wait:28"));
+            Assert.Contains("Ally online: Grunt.", Run("wait:3"));
         }
 
         [Fact]
