@@ -209,8 +209,14 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class
         {
-            T[] all = GetComponentsInChildren<T>(true);
-            return all.Length > 0 ? all[0] : null;
+            foreach (Component c in m_components)
+            {
+                if (c is T t)
+                {
+                    return t;
+                }
+            }
+            return null;
         }
 
         /// <summary>No object has children here: the object's own components.</summary>

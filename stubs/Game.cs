@@ -334,14 +334,15 @@ public class AIActor : GameActor
     public void ShootAtTarget()
     {
         SpeculativeRigidbody target = TargetRigidbody;
+        AIBulletBank bank = bulletBank;
         AIShooter shooter = GetComponent<AIShooter>();
-        if (target == null || healthHaver.IsDead || (bulletBank == null && shooter == null))
+        if (target == null || healthHaver.IsDead || (bank == null && shooter == null))
         {
             return;
         }
         Vector2 dir = (target.UnitCenter - CenterPosition).normalized;
-        Projectile p = Projectile.Launch(this, bulletBank != null ? bulletBank.Bullet : shooter.Bullet, dir);
-        Action<Projectile> hook = bulletBank != null ? bulletBank.OnProjectileCreated : shooter.PostProcessProjectile;
+        Action<Projectile> hook = bank != null ? bank.OnProjectileCreated : shooter.PostProcessProjectile;
+        Projectile p = Projectile.Launch(this, bank != null ? bank.Bullet : shooter.Bullet, dir);
         if (hook != null)
         {
             hook(p);
