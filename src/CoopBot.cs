@@ -117,7 +117,7 @@ namespace CoopBot
             if (Actor.healthHaver == null || Actor.healthHaver.IsDead)
             {
                 CoopBotPlugin.Say("Ally fell.");
-                CoopBotPlugin.Log("Ally diag: fell " + (Time.time - m_lastSummonAt).ToString("0.0") + "s after summon, hp=" + Actor.healthHaver.GetCurrentHealth());
+                CoopBotPlugin.Log("Ally diag: fell " + (Time.time - m_lastSummonAt).ToString("0.0") + "s after summon, hp=" + (Actor.healthHaver != null ? Actor.healthHaver.GetCurrentHealth() : 0f));
                 // Dismiss clears m_pendingRespawn, so the flag must be set after it.
                 Dismiss(false);
                 // Summon a fresh one once the room is clear.
@@ -406,7 +406,7 @@ namespace CoopBot
         {
             if (Actor == null || Time.time < m_nextStatus) return;
             m_nextStatus = Time.time + 3f;
-            CoopBotPlugin.Log("Ally diag: state=" + Actor.State + " hp=" + Actor.healthHaver.GetCurrentHealth() + " allyBulletsTinted=" + s_tintedTotal);
+            CoopBotPlugin.Log("Ally diag: state=" + Actor.State + " hp=" + (Actor.healthHaver != null ? Actor.healthHaver.GetCurrentHealth() : 0f) + " allyBulletsTinted=" + s_tintedTotal);
         }
 
 
@@ -459,7 +459,7 @@ namespace CoopBot
                 AIActor ai = owner as AIActor;
                 // A bullet that passes from the ally to another owner loses the tint. Bullets that
                 // were never tinted are skipped.
-                if (ai != null && ai.CompanionOwner != null) { TintBullet(p); s_blue.Add(p); s_tintedTotal++; }
+                if (ai != null && ai.CompanionOwner != null) { s_blue.RemoveWhere(delegate (Projectile b) { return b == null; }); TintBullet(p); s_blue.Add(p); s_tintedTotal++; }
                 else if (s_blue.Remove(p)) ResetBullet(p); // owners change mid-flight
             }
             catch (Exception e) { CoopBotPlugin.Log("Ally tint failed: " + e.Message); }
