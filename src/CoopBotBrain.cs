@@ -138,8 +138,7 @@ namespace CoopBot
         /// <summary>The cell under the point is a pit.</summary>
         public static bool Pit(Vector2 p)
         {
-            IntVector2 c = Cell(p);
-            return Data().CheckInBoundsAndValid(c.x, c.y) && Data()[c.x, c.y].type == CellType.PIT;
+            return CellIs(p, CellType.PIT);
         }
 
         /// <summary>A body fits at the point: its cell and the four next to it are walkable.</summary>
@@ -159,11 +158,7 @@ namespace CoopBot
         /// <summary>A wall stands on the straight line between the spot and the foe.</summary>
         public static bool CoverBlocks(Vector2 spot, Vector2 foe)
         {
-            return AlongLine(spot, foe, delegate (Vector2 p)
-            {
-                IntVector2 c = Cell(p);
-                return Data().CheckInBoundsAndValid(c.x, c.y) && Data()[c.x, c.y].type == CellType.WALL;
-            });
+            return AlongLine(spot, foe, delegate (Vector2 p) { return CellIs(p, CellType.WALL); });
         }
 
         /// <summary>
@@ -207,6 +202,14 @@ namespace CoopBot
         private static IntVector2 Cell(Vector2 p)
         {
             return p.ToIntVector2(VectorConversions.Floor);
+        }
+
+        // The cell under the point is in the floor's bounds and of that type.
+        private static bool CellIs(Vector2 p, CellType type)
+        {
+            IntVector2 c = Cell(p);
+            DungeonData data = Data();
+            return data.CheckInBoundsAndValid(c.x, c.y) && data[c.x, c.y].type == type;
         }
 
         private static bool Walkable(IntVector2 c)
