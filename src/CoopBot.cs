@@ -86,7 +86,7 @@ namespace CoopBot
                 }
             }
             body.Reinitialize();
-            Action<Projectile> doHit = delegate (Projectile p)
+            Action<Projectile> boostDamage = delegate (Projectile p)
             {
                 if (p == null || p.baseData == null) return;
                 // The data is copied before scaling, so only this projectile's damage grows. For
@@ -96,8 +96,8 @@ namespace CoopBot
             };
             AIShooter aiShooter = a.GetComponent<AIShooter>();
             // Only one hook is attached. The bullet bank wins if both exist.
-            if (a.bulletBank != null) a.bulletBank.OnProjectileCreated += doHit;
-            else if (aiShooter != null) aiShooter.PostProcessProjectile += doHit;
+            if (a.bulletBank != null) a.bulletBank.OnProjectileCreated += boostDamage;
+            else if (aiShooter != null) aiShooter.PostProcessProjectile += boostDamage;
             a.SetOutlines(true);
             a.SetOverrideOutlineColor(BulletColor);
             Actor = a;
@@ -240,7 +240,7 @@ namespace CoopBot
                 } else m_hasCover = false;
                 Vector2 toF = (fpos - apos).normalized;
                 // Below 5 units it backs off, beyond 8.5 it closes in, and in between it strafes.
-                if (focusDist < 5f) move = -toF;
+                if (focusDist < PreferredMin) move = -toF;
                 else if (focusDist > PreferredMax) move = toF;
                 else {
                     // The strafe side is re-rolled every 1.2 to 2.8 seconds so the ally doesn't
@@ -375,7 +375,6 @@ namespace CoopBot
                 for (int a = 0; a < 16 && !spot.HasValue; a++)
                 {
                     Vector2 c = ppos + (Vector2)(Quaternion.Euler(0f, 0f, a * 22.5f) * Vector3.right) * ring;
-                    // Only cells whose four neighbours are open floor too.
                     IntVector2 ci = c.ToIntVector2(VectorConversions.Round);
                     // The rounded cell and its four neighbours must all be open floor, so the body
                     // fits.
@@ -399,9 +398,9 @@ namespace CoopBot
             if (from != prim.CurrentRoom) { if (from != null) from.DeregisterEnemy(Actor, true); Actor.ParentRoom = prim.CurrentRoom; prim.CurrentRoom.RegisterEnemy(Actor); }
         }
 
-        /// <summary>Logs the ally's state, at most every 3 seconds.</summary>
         private static float m_nextStatus;
         private static int s_tintedTotal;
+        /// <summary>Logs the ally's state, at most every 3 seconds.</summary>
         private static void DiagnoseAlly()
         {
             if (Actor == null || Time.time < m_nextStatus) return;
