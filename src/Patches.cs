@@ -139,11 +139,11 @@ namespace CoopBot
         Enemy,
     }
 
-    // The shared look of the menu screens: a dark violet panel with a trim and title in the Gold color,
+    // The shared look of the menu screens: a dark violet panel with a light violet trim and title (TrimColor),
     // and the Highlight strip for the chosen row.
     public static class MenuStyle
     {
-        public static readonly Color Gold = new Color(0.72f, 0.45f, 1f, 1f);
+        public static readonly Color TrimColor = new Color(0.72f, 0.45f, 1f, 1f);
         public static readonly Color Highlight = new Color(0.62f, 0.32f, 0.95f, 0.4f);
         private static readonly Color PanelColor = new Color(0.1f, 0.05f, 0.16f, 0.93f);
         private static readonly System.Collections.Generic.Dictionary<string, AnimInfo> s_enemyPortraits =
@@ -182,15 +182,15 @@ namespace CoopBot
             GUI.color = Color.white;
         }
 
-        // Panel, gold trim, and the title. With a header animation the title starts right of it.
+        // Panel, trim, and the title. With a header animation the title starts right of it.
         public static void DrawPanel(Rect r, string title, AnimInfo header)
         {
             FillRect(r, PanelColor);
             // Two-pixel trim strips go on each edge, over the fill.
-            FillRect(new Rect(r.x, r.y, r.width, 2f), Gold);
-            FillRect(new Rect(r.x, r.yMax - 2f, r.width, 2f), Gold);
-            FillRect(new Rect(r.x, r.y, 2f, r.height), Gold);
-            FillRect(new Rect(r.xMax - 2f, r.y, 2f, r.height), Gold);
+            FillRect(new Rect(r.x, r.y, r.width, 2f), TrimColor);
+            FillRect(new Rect(r.x, r.yMax - 2f, r.width, 2f), TrimColor);
+            FillRect(new Rect(r.x, r.y, 2f, r.height), TrimColor);
+            FillRect(new Rect(r.xMax - 2f, r.y, 2f, r.height), TrimColor);
             float titleX = r.x + 12f;
             if (header != null)
             {
@@ -203,7 +203,7 @@ namespace CoopBot
                 // GUI.skin is only usable during OnGUI, so the style is built on the first draw.
                 s_title = new GUIStyle(GUI.skin.label);
                 s_title.fontStyle = FontStyle.Bold;
-                s_title.normal.textColor = Gold;
+                s_title.normal.textColor = TrimColor;
             }
             // The width leaves an 8-pixel right margin. In a 300-wide panel with a header it is
             // 300 - 40 - 8 = 252.
