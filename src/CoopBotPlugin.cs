@@ -83,11 +83,11 @@ namespace CoopBot
             int last = Mathf.Max(0, Rows() - 1);
             if (Input.GetKeyDown(KeyCode.UpArrow))
             {
-                m_row = (int)Mathf.Clamp(m_row - 1, 0, last);
+                m_row = Mathf.Clamp(m_row - 1, 0, last);
             }
             if (Input.GetKeyDown(KeyCode.DownArrow))
             {
-                m_row = (int)Mathf.Clamp(m_row + 1, 0, last);
+                m_row = Mathf.Clamp(m_row + 1, 0, last);
             }
             if (Input.GetKeyDown(KeyCode.Escape))
             {
