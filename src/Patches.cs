@@ -286,7 +286,6 @@ namespace CoopBot
         {
             if (!s_botPortraits.TryGetValue(character, out AnimInfo info))
             {
-                info = null;
                 GameObject prefab = BraveResources.Load(BotSpawner.PrefabName(character), ".prefab") as GameObject;
                 if (prefab != null)
                 {
